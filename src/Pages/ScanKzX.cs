@@ -1,0 +1,6 @@
+namespace SelroRo.Pages
+{
+    public class ScanKzX : Scan
+    {
+    }
+}
