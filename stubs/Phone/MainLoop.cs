@@ -7,7 +7,7 @@ namespace Phone
 {
     public class MainLoop : SynchronizationContext
     {
-        public static readonly MainLoop Current = new MainLoop();
+        public static new readonly MainLoop Current = new MainLoop();
 
         readonly BlockingCollection<(SendOrPostCallback callback, object state)> queue = new BlockingCollection<(SendOrPostCallback, object)>();
         int inFlight;
