@@ -59,7 +59,7 @@ namespace Phone
                 inputs = new List<View>();
                 Console.WriteLine();
                 Console.WriteLine("=== " + page.Title + " ===");
-                Show(page is ContentPage content ? content.Content : null, "");
+                Show(page is ContentPage content ? content.Content : null);
                 Console.Write("> ");
                 string line = Console.In.ReadLine()?.Trim();
                 if (Console.IsInputRedirected)
@@ -179,7 +179,7 @@ namespace Phone
             }
         }
 
-        static void Show(View root, string indent)
+        static void Show(View root)
         {
             foreach (View view in Views(root))
             {
