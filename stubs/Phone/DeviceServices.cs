@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using SelroRo;
 using SelroRo.Common;
 using SelroRo.Services;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 [assembly: Dependency(typeof(Phone.DeviceOS))]
@@ -55,7 +56,7 @@ namespace Phone
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                bool ret = Screen.Ask(title + ": " + txt + " (j/n)") == "j";
+                bool ret = Person.Ask(title + ": " + txt + " (j/n)") == "j";
                 answer?.Invoke(this, new DialogArgs { ret = ret, id = id });
             });
         }
@@ -104,7 +105,7 @@ namespace Phone
     {
         internal static List<string> Choose(bool einzel)
         {
-            string answer = Screen.Ask(einzel ? "Galerie: Bilddatei (leer = Abbruch)" : "Galerie: Bilddateien, mit ; getrennt (leer = Abbruch)");
+            string answer = Person.Ask(einzel ? "Galerie: Bilddatei (leer = Abbruch)" : "Galerie: Bilddateien, mit ; getrennt (leer = Abbruch)");
             var copies = new List<string>();
             string folder = Directory.CreateTempSubdirectory("galerie-").FullName;
             foreach (string file in answer.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
@@ -123,7 +124,7 @@ namespace Phone
         {
             // The camera opens after the caller has gone on, as on a phone.
             await Task.Yield();
-            string file = Screen.Ask("Kamera: Bilddatei (leer = Abbruch)");
+            string file = Person.Ask("Kamera: Bilddatei (leer = Abbruch)");
             if (file == "")
                 return null;
             return new CameraResult { bytes = File.ReadAllBytes(file), FilePath = file, Picture = ImageSource.FromFile(file) };
@@ -134,7 +135,7 @@ namespace Phone
     {
         public async Task<string> ScanCode()
         {
-            string code = Screen.Ask("Scanner: Code (leer = Abbruch)");
+            string code = Person.Ask("Scanner: Code (leer = Abbruch)");
             return code == "" ? null : code;
         }
     }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Controls;
 using Xamarin.Forms.Internals;
@@ -26,15 +27,6 @@ namespace Phone
         static readonly HashSet<QrScannerView> scanned = new HashSet<QrScannerView>();
         static List<View> inputs = new List<View>();
         static Page shown;
-
-        public static string Ask(string question)
-        {
-            Console.Write(question + ": ");
-            string answer = (Console.In.ReadLine() ?? "").Trim();
-            if (Console.IsInputRedirected)
-                Console.WriteLine(answer);
-            return answer;
-        }
 
         /// <summary>
         /// Shows the page and reads commands until quit or the end of input.
@@ -133,7 +125,7 @@ namespace Phone
                 }
                 if (view is QrScannerView scanner && scanner.IsScanning && scanned.Add(scanner))
                 {
-                    string code = Ask("Scanner: Code (leer = kein Code)");
+                    string code = Person.Ask("Scanner: Code (leer = kein Code)");
                     if (code != "")
                         scanner.Result?.Execute(code);
                     return true;
@@ -300,7 +292,7 @@ namespace Phone
         public static void Alert(AlertArguments alert)
         {
             Console.WriteLine("Meldung " + alert.Title + ": " + alert.Message);
-            alert.SetResult(alert.Accept != null && Ask(alert.Accept + "/" + alert.Cancel + " (j/n)") == "j");
+            alert.SetResult(alert.Accept != null && Person.Ask(alert.Accept + "/" + alert.Cancel + " (j/n)") == "j");
         }
     }
 }

@@ -4,7 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+
+[assembly: InternalsVisibleTo("Phone")]
 
 namespace Xamarin.Essentials
 {
@@ -34,7 +37,7 @@ namespace Xamarin.Essentials
         {
             if (!granted.Contains(typeof(T)) && Refusals<T>() < 2)
             {
-                if (Console.Ask("Berechtigung " + typeof(T).Name + " erteilen? (j/n)") == "j")
+                if (Person.Ask("Berechtigung " + typeof(T).Name + " erteilen? (j/n)") == "j")
                     granted.Add(typeof(T));
                 else
                     refusals[typeof(T)] = Refusals<T>() + 1;
@@ -70,7 +73,7 @@ namespace Xamarin.Essentials
         /// </summary>
         public static Task<FileResult> CapturePhotoAsync()
         {
-            string file = Console.Ask("Kamera: Bilddatei (leer = Abbruch)");
+            string file = Person.Ask("Kamera: Bilddatei (leer = Abbruch)");
             if (file == "")
                 return Task.FromResult<FileResult>(null);
             string photo = Path.Combine(Path.GetTempPath(), "foto-" + Guid.NewGuid() + Path.GetExtension(file));
@@ -80,7 +83,7 @@ namespace Xamarin.Essentials
 
         public static Task<FileResult> PickPhotoAsync()
         {
-            string file = Console.Ask("Galerie: Bilddatei (leer = Abbruch)");
+            string file = Person.Ask("Galerie: Bilddatei (leer = Abbruch)");
             return Task.FromResult(file == "" ? null : new FileResult(file));
         }
     }
@@ -100,17 +103,20 @@ namespace Xamarin.Essentials
         }
     }
 
-    static class Console
+    /// <summary>
+    /// The person at the phone, also asked by the phone stand-in.
+    /// </summary>
+    static class Person
     {
         /// <summary>
-        /// Asks the person at the phone; the end of input counts as an empty answer.
+        /// The end of input counts as an empty answer.
         /// </summary>
         internal static string Ask(string question)
         {
-            System.Console.Write(question + ": ");
-            string answer = (System.Console.In.ReadLine() ?? "").Trim();
-            if (System.Console.IsInputRedirected)
-                System.Console.WriteLine(answer);
+            Console.Write(question + ": ");
+            string answer = (Console.In.ReadLine() ?? "").Trim();
+            if (Console.IsInputRedirected)
+                Console.WriteLine(answer);
             return answer;
         }
     }
