@@ -128,8 +128,8 @@ class Server
     }
 
     /// <summary>
-    /// Which licence's relay route a host and path are (0 for the direct server and the licence
-    /// service), the route's path prefix, and whether it answers.
+    /// Whether a host and path answer (the direct server and the licence service always; a relay
+    /// route only when open for its licence) and the route's path prefix, taken off before serving.
     /// </summary>
     static (bool open, string prefix) Open(string host, string path)
     {
