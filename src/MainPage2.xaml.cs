@@ -25,11 +25,11 @@ namespace SelroRo
             try
             {
                 var r = await DependencyService.Get<SelroRo.Common.ICameraProvider>().TakePictureAsync("");
-                MyEvent(r.bytes);
+                MyEvent?.Invoke(r.bytes);
             }
             catch
             {
-                MyEvent2();
+                MyEvent2?.Invoke();
             }
         }
 

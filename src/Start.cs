@@ -406,6 +406,7 @@ namespace SelroRo {
 			} catch (Exception x) {
 				LBFehl.Text = x.Message;
 				LBFehl.IsVisible = true;
+				setRunn(false);
 			}
 		}
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net;
 using Xamarin.Forms;
@@ -78,8 +79,8 @@ namespace SelroRo
 
             Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetModalPresentationStyle(On<Xamarin.Forms.PlatformConfiguration.iOS>(), Xamarin.Forms.PlatformConfiguration.iOSSpecific.UIModalPresentationStyle.FullScreen);
     
-            MessagingCenter.Subscribe<App, List<string>>(Application.Current, "ImagesSelected", AddImages);
-            MessagingCenter.Subscribe<App, string>(Application.Current, "OnResumeD", OnResumeApp);
+            MessagingCenter.Subscribe<App, List<string>>(this, "ImagesSelected", AddImages);
+            MessagingCenter.Subscribe<App, string>(this, "OnResumeD", OnResumeApp);
 
             Padding = new Thickness(Padding.Left, Device.OnPlatform(20, Padding.Top, Padding.Top), Padding.Right, Padding.Bottom);
 
@@ -137,7 +138,7 @@ namespace SelroRo
                 }
                 if ((DateTime.Now - lConn).TotalMinutes > 10)
                 {
-                    string retPath = lastUrl;
+                    string retPath = lastUrl ?? "";
                     if (retPath.StartsWith(bUrl))
                     {
                         retPath = retPath.Substring(bUrl.Length);
@@ -222,6 +223,25 @@ namespace SelroRo
             }
             catch { }
 
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            if (Navigation.ModalStack.Contains(this))
+            {
+                return;
+            }
+            if (multiMediaPickerService != null)
+            {
+                multiMediaPickerService.OnMediaPickedCompleted -= MultiMediaPickerService_OnMediaPickedCompleted;
+            }
+            if (cusDialog != null)
+            {
+                cusDialog.answer -= cusDialog_answer;
+            }
+            MessagingCenter.Unsubscribe<App, string>(this, "OnResumeD");
+            MessagingCenter.Unsubscribe<App, List<string>>(this, "ImagesSelected");
         }
 
         ~Webbrowser()
@@ -410,6 +430,17 @@ namespace SelroRo
                 }
             }
             catch (Exception e) { }
+            if (!ret)
+            {
+                if (isAndroid)
+                {
+                    cusDialog?.showMessage("Das Bild konnte nicht übertragen werden!", "Meldung");
+                }
+                else
+                {
+                    await this.DisplayAlert("Meldung", "Das Bild konnte nicht übertragen werden!", "OK");
+                }
+            }
             return ret;
         }
 
@@ -440,7 +471,7 @@ namespace SelroRo
                     var storestatus = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
 
-                    if (camstatus != PermissionStatus.Granted && Permissions.ShouldShowRationale<Permissions.Camera>())
+                    if (camstatus != PermissionStatus.Granted)
                     {
                         camstatus = await Permissions.RequestAsync<Permissions.Camera>();
                     }
@@ -451,7 +482,7 @@ namespace SelroRo
                         storestatus = PermissionStatus.Granted;
                     }
 
-                    if (storestatus != PermissionStatus.Granted && Permissions.ShouldShowRationale<Permissions.StorageWrite>())
+                    if (storestatus != PermissionStatus.Granted)
                     {
                         storestatus = await Permissions.RequestAsync<Permissions.StorageWrite>();
                     }
@@ -566,8 +597,8 @@ namespace SelroRo
                 try
                 {
                     var stream = await file.OpenReadAsync();
-                    var imageAsBytes = new byte[stream.Length];
-                    stream.Read(imageAsBytes, 0, (int)stream.Length);
+                    var imageAsBytes = new BinaryReader(stream).ReadBytes((int)stream.Length);
+                    stream.Dispose();
                     var content = new ByteArrayContent(imageAsBytes);
                     await sendHttp(content);
 
@@ -671,7 +702,7 @@ namespace SelroRo
                     var storestatus = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
 
-                    if (camstatus != PermissionStatus.Granted && Permissions.ShouldShowRationale<Permissions.Camera>())
+                    if (camstatus != PermissionStatus.Granted)
                     {
                         camstatus = await Permissions.RequestAsync<Permissions.Camera>();
                     }
@@ -682,7 +713,7 @@ namespace SelroRo
                         storestatus = PermissionStatus.Granted;
                     }
 
-                    if (storestatus != PermissionStatus.Granted && Permissions.ShouldShowRationale<Permissions.StorageWrite>())
+                    if (storestatus != PermissionStatus.Granted)
                     {
                         storestatus = await Permissions.RequestAsync<Permissions.StorageWrite>();
                     }

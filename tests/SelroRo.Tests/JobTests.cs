@@ -93,11 +93,13 @@ namespace SelroRo.Tests
             Assert.Empty(TempFiles());
         }
 
-        [Fact]
-        public void GalleryImagesAreUploadedOnAndroidAndTheCopiesCleared()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GalleryImagesAreUploadedOnAndroidAndTheCopiesCleared(bool reopened)
         {
-            Store("127.0.0.1", "31223", "12345_anna", "");
-            string output = RunPhone("android", LogIn.Concat(new[] { "link http://galerie/", Photo + ";" + Photo }).ToArray());
+            Store("127.0.0.1", "31223", "12345_anna", reopened ? "geheim" : "");
+            string output = RunPhone("android", (reopened ? new[] { "back", "1" } : LogIn).Append("link http://galerie/").Append(Photo + ";" + Photo).ToArray());
             Assert.Equal(2, Regex.Matches(output, @"JS: sendCameraDatei\('[0-9a-f-]{36}\.jpg'\)").Count);
             Assert.Empty(TempFiles());
         }
@@ -113,6 +115,14 @@ namespace SelroRo.Tests
         }
 
         [Fact]
+        public void CameraAndScannerAskForTheRightsTheyLack()
+        {
+            Store("127.0.0.1", "31223", "max", "passwort");
+            Assert.Contains("JS: sendBarcode('ABC-123')", RunPhone("android 12", "link http://barcode/", "j", "j", "ABC-123"));
+            Assert.Contains("JS: sendCameraDatei(", RunPhone("android 12", "link http://camerae/", "j", "j", Photo));
+        }
+
+        [Fact]
         public void MainPage2HandsThePhotosBytesToMyEvent()
         {
             Program.Start("android");
@@ -122,6 +132,10 @@ namespace SelroRo.Tests
             page.MyEvent += b => bytes = b;
             MainLoop.Current.RunUntilIdle();
             Assert.Equal(File.ReadAllBytes(Photo), bytes);
+            Console.SetIn(new StringReader("\n"));
+            new MainPage2().MyEvent += b => bytes = b;
+            MainLoop.Current.RunUntilIdle();
+            Assert.NotNull(bytes);
         }
 
         [Fact]

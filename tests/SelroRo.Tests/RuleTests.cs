@@ -73,11 +73,15 @@ namespace SelroRo.Tests
             Assert.DoesNotContain("erteilen?", screens[3]);
         }
 
-        [Fact]
-        public void YesToAnotherPhotoTakesASecondOne()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void YesToAnotherPhotoTakesASecondOneOnTheOpenPageOnly(bool reopened)
         {
-            Store("127.0.0.1", "31223", "12345_anna", "");
-            string output = RunPhone("android", LogIn.Concat(new[] { "link http://camera/", Photo, "j", Photo, "n" }).ToArray());
+            Store("127.0.0.1", "31223", "12345_anna", reopened ? "geheim" : "");
+            var start = reopened ? new[] { "back", "1", "link http://camera/", "j" } : LogIn.Append("link http://camera/");
+            string output = RunPhone("android", start.Concat(new[] { Photo, "j", Photo, "n" }).ToArray());
+            Assert.Equal(2, Regex.Matches(output, @"Kamera: Bilddatei").Count);
             Assert.Equal(2, Regex.Matches(output, @"JS: sendCameraDatei\(").Count);
             Assert.Equal(2, Regex.Matches(output, @"Kamera: Ein weiteres Bild erfassen\? \(j/n\)").Count);
         }
@@ -113,6 +117,25 @@ namespace SelroRo.Tests
             Screen.Run();
             Assert.Same(first, navigation.ModalStack.Single());
             Assert.Contains("Lädt http://127.0.0.1:31223/Account/GetLogin?Username=max&Password=E22A63FB76874C99488435F26B117E37&ReturnUrl=%2FAccount%2FGetLogin%3FUsername%3Dmax%26Password%3D", output.ToString());
+        }
+
+        [Fact]
+        public void FailedUploadIsReported()
+        {
+            Store("127.0.0.1", "31299", "max", "passwort");
+            Program.Start("android");
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetIn(new StringReader("j\n"));
+            Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.Camera>().Wait();
+            var app = new App();
+            Application.Current = app;
+            app.SendStart();
+            Screen.Run();
+            app.MainPage.Navigation.PushModalAsync(new Webbrowser());
+            Console.SetIn(new StringReader("link http://camerae/\n" + Photo + "\n"));
+            Screen.Run();
+            Assert.Contains("Meldung Meldung: Das Bild konnte nicht übertragen werden!\n", output.ToString());
         }
 
         [Theory]
