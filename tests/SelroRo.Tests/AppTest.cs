@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Phone;
 using SelroRo;
+using Xamarin.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -67,6 +69,23 @@ namespace SelroRo.Tests
                 Assert.Equal(0, phone.ExitCode);
                 return output.Result;
             }
+        }
+
+        /// <summary>
+        /// Starts the app on android in the test process, as the phone does, and runs it until its
+        /// input ends; what it shows goes to the returned writer.
+        /// </summary>
+        protected static (App app, StringWriter output) StartApp()
+        {
+            Program.Start("android");
+            var app = new App();
+            Application.Current = app;
+            app.SendStart();
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(""));
+            Screen.Run();
+            return (app, output);
         }
 
         /// <summary>

@@ -100,14 +100,7 @@ namespace SelroRo.Tests
         public void ResumeReloadsAfterTenIdleMinutesAndClosesWhenTheServerIsGone()
         {
             Store("127.0.0.1", "31223", "max", "passwort");
-            Program.Start("android");
-            var app = new App();
-            Application.Current = app;
-            app.SendStart();
-            var output = new StringWriter();
-            Console.SetOut(output);
-            Console.SetIn(new StringReader(""));
-            Screen.Run();
+            var (app, output) = StartApp();
             var navigation = app.MainPage.Navigation;
             var first = (Webbrowser)navigation.ModalStack.Single();
             first.lConn = DateTime.Now.AddMinutes(-11);
@@ -123,15 +116,9 @@ namespace SelroRo.Tests
         public void FailedUploadIsReported()
         {
             Store("127.0.0.1", "31299", "max", "passwort");
-            Program.Start("android");
-            var output = new StringWriter();
-            Console.SetOut(output);
             Console.SetIn(new StringReader("j\n"));
             Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.Camera>().Wait();
-            var app = new App();
-            Application.Current = app;
-            app.SendStart();
-            Screen.Run();
+            var (app, output) = StartApp();
             app.MainPage.Navigation.PushModalAsync(new Webbrowser());
             Console.SetIn(new StringReader("link http://camerae/\n" + Photo + "\n"));
             Screen.Run();
