@@ -15,7 +15,7 @@ namespace SelroRo
 {
     public class Webbrowser : ContentPage
     {
-        private WebView x;
+        private WebView webView;
         private string lastUrl;
         public bool timerOn;
         public DateTime lSend;
@@ -34,7 +34,7 @@ namespace SelroRo
 
         public Webbrowser()
         {
-            x = new WebView();
+            webView = new WebView();
 
             timerOn = true;
             lSend = DateTime.MinValue;
@@ -85,12 +85,12 @@ namespace SelroRo
             Padding = new Thickness(Padding.Left, Device.OnPlatform(20, Padding.Top, Padding.Top), Padding.Right, Padding.Bottom);
 
             Title = "Anwendung";
-            Content = x;
+            Content = webView;
 
-            x.Navigating += X_Navigating;
-            x.Navigated += X_NavigatedAsync;
+            webView.Navigating += WebView_Navigating;
+            webView.Navigated += WebView_Navigated;
 
-            x.VerticalOptions = LayoutOptions.FillAndExpand;
+            webView.VerticalOptions = LayoutOptions.FillAndExpand;
             bool weiter = false;
             if (!string.IsNullOrEmpty(Konf.URL) && !string.IsNullOrEmpty(Konf.UserName) && !string.IsNullOrEmpty(Konf.Password))
             {
@@ -107,7 +107,7 @@ namespace SelroRo
             {
                 bUrl = Conn.getUrl(SelroRo.Conn.Rel);
 
-                x.Source = new UrlWebViewSource
+                webView.Source = new UrlWebViewSource
                 {
                     Url = holUrl()
                 };
@@ -116,7 +116,7 @@ namespace SelroRo
             {
                 string html = "<html><head></head><body><h1>Der Webserver muss in den Einstellungen erst eingerichtet werden!</body></html>";
 
-                x.Source = new HtmlWebViewSource
+                webView.Source = new HtmlWebViewSource
                 {
                     Html = html
                 };
@@ -152,8 +152,8 @@ namespace SelroRo
                         retPath = "";
                     }
                     isRunning = true;
-                    x.IsEnabled = false;
-                    x.Source = new UrlWebViewSource
+                    webView.IsEnabled = false;
+                    webView.Source = new UrlWebViewSource
                     {
                         Url = holUrl(retPath)
                     };
@@ -264,12 +264,12 @@ namespace SelroRo
 
         }
 
-        void X_NavigatedAsync(object sender, WebNavigatedEventArgs e)
+        void WebView_Navigated(object sender, WebNavigatedEventArgs e)
         {
             if (isRunning)
             {
                 isRunning = false;
-                x.IsEnabled = true;
+                webView.IsEnabled = true;
             }
             if (e.Url.ToLower().Contains("/account/logout"))
             {
@@ -287,7 +287,7 @@ namespace SelroRo
             }
         }
 
-        async void X_Navigating(object sender, WebNavigatingEventArgs e)
+        async void WebView_Navigating(object sender, WebNavigatingEventArgs e)
         {
             if (e.Url.StartsWith("javascript"))
             {
@@ -380,7 +380,7 @@ namespace SelroRo
             {
                 try
                 {
-                    x.Eval("setOverlay(1);");
+                    webView.Eval("setOverlay(1);");
                 } catch { }
                 
             }
@@ -388,7 +388,7 @@ namespace SelroRo
             {
                 try
                 {
-                    x.Eval("setOverlay(0);");
+                    webView.Eval("setOverlay(0);");
                 } catch { }
 
             }
@@ -423,7 +423,7 @@ namespace SelroRo
                     Guid g;
                     if (System.Guid.TryParse(dateiname, out g))
                     {
-                        x.Eval("sendCameraDatei('" + jsEscape(s) + "')");
+                        webView.Eval("sendCameraDatei('" + jsEscape(s) + "')");
                         ret = true;
                     }
 
@@ -527,7 +527,7 @@ namespace SelroRo
                     {
 
                         await Navigation.PopModalAsync();
-                        x.Eval("sendBarcode('" + jsEscape(s) + "')");
+                        webView.Eval("sendBarcode('" + jsEscape(s) + "')");
                     });
 
 
@@ -546,7 +546,7 @@ namespace SelroRo
                 await Navigation.PopModalAsync();
                 if (!string.IsNullOrWhiteSpace(e))
                 {
-                    x.Eval("sendBarcode('" + jsEscape(e) + "')");
+                    webView.Eval("sendBarcode('" + jsEscape(e) + "')");
                 }
 
             });
