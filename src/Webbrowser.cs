@@ -212,10 +212,8 @@ namespace SelroRo
             try
             {
                 DialogArgs ea = (DialogArgs)e;
-                bool ret = ea.ret;
-                int id = ea.id;
 
-                if (ret && id == 1)
+                if (ea.ret && ea.id == 1)
                 {
                     //Weiteres Bild 
                     Foto();
@@ -413,10 +411,10 @@ namespace SelroRo
 
                 var httpClient = new HttpClient();
 
-                var p = await httpClient.PostAsync(useUrl, content);
-                if (p.IsSuccessStatusCode)
+                var response = await httpClient.PostAsync(useUrl, content);
+                if (response.IsSuccessStatusCode)
                 {
-                    var s = await p.Content.ReadAsStringAsync();
+                    var s = await response.Content.ReadAsStringAsync();
 
                     var dateiname = s.Substring(0, s.LastIndexOf("."));
 
@@ -676,7 +674,7 @@ namespace SelroRo
         async void Foto(bool einzel=false)
         {
             setOverlay(true);
-            bool fun = false;
+            bool weiteres = false;
             try
             {
                 if (!permCheckedCamAvail)
@@ -769,7 +767,7 @@ namespace SelroRo
                     }
                     else
                     {
-                        fun = await this.DisplayAlert("Kamera", "Ein weiteres Bild erfassen?", "Ja", "Nein");
+                        weiteres = await this.DisplayAlert("Kamera", "Ein weiteres Bild erfassen?", "Ja", "Nein");
 
                     }
                 }
@@ -791,7 +789,7 @@ namespace SelroRo
 
 
             }
-            if (fun)
+            if (weiteres)
             {
                 Foto();
             } else
@@ -816,16 +814,15 @@ namespace SelroRo
                 }
             }
 
-            var nowS = DateTime.Now;
-            lSend = nowS;
+            lSend = DateTime.Now;
 
             try
             {
-                foreach (string s2 in pfade)
+                foreach (string pfad in pfade)
                 {
                     if (isAndroid)
                     {
-                        var imageAsBytes = fileSystem.ReadAllByteS(s2);
+                        var imageAsBytes = fileSystem.ReadAllByteS(pfad);
 
                         var content = new ByteArrayContent(imageAsBytes);
 
@@ -834,10 +831,9 @@ namespace SelroRo
                             continue;
                         }
                     }
-                    else if (fileSystem.FileExits(s2))
+                    else if (fileSystem.FileExits(pfad))
                     {
-                        bool ok = false;
-                        ok = await SendImage(s2);
+                        await SendImage(pfad);
                     }
 
 
