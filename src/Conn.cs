@@ -84,8 +84,8 @@ namespace SelroRo {
             error = "";
             string result = "";
             try {
-                var cts = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-                result = await cts.GetStringAsync(url);
+                var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+                result = await httpClient.GetStringAsync(url);
             }
             catch (TaskCanceledException) {
                 result = "false";
@@ -105,8 +105,8 @@ namespace SelroRo {
             url = url + "?Username=" + WebUtility.UrlEncode(Konf.UserName) + "&Password=" + md5.ComputeMD5(Konf.Password);
             string result = "";
             try {
-                var cts = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-                result = await cts.GetStringAsync(url);
+                var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                result = await httpClient.GetStringAsync(url);
             }
             catch (Exception) {
                 result = "false";
