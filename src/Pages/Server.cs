@@ -161,7 +161,7 @@ namespace SelroRo.Pages
             }
             catch { }
             string lut = "https://lizenzdienst.example/asv.php";
-            string hex = "";
+            string antwort = "";
             try
             {
                 string sin = "eingabe=" + liznr.ToString() + "HI";
@@ -177,25 +177,25 @@ namespace SelroRo.Pages
                     // sent as one form-encoded string.
                     var content = new StringContent(sin + "_" + erg, Encoding.UTF8, "application/x-www-form-urlencoded");
                     HttpResponseMessage response = await httpClient.PostAsync(lut, content);
-                    hex = await response.Content.ReadAsStringAsync();
+                    antwort = await response.Content.ReadAsStringAsync();
                     // A response of zero or one characters is treated as no result, and the picker
                     // stays empty.
-                    if (hex.Length > 1)
+                    if (antwort.Length > 1)
                     {
                         var list = new List<String>();
-                        char NL = (char)10, TAB = (char)9;
-                        string[] lines = hex.Split(NL);
+                        char NL = '\n', TAB = '\t';
+                        string[] lines = antwort.Split(NL);
                         foreach (string zeile in lines)
                         {
                             if (zeile.IndexOf(TAB) > -1)
                             {
-                                string[] postngv = zeile.Split(TAB);
+                                string[] felder = zeile.Split(TAB);
                                 // Each usable line must hold exactly three tab-separated fields:
                                 // name, IP and port. Lines without a tab or with another field
                                 // count are skipped.
-                                if (postngv.Length == 3)
+                                if (felder.Length == 3)
                                 {
-                                    string pSvr = postngv[0].Trim(), pIP = postngv[1].Trim(), pPort = postngv[2].Trim();
+                                    string pSvr = felder[0].Trim(), pIP = felder[1].Trim(), pPort = felder[2].Trim();
                                     // Only servers for which the connection test returns true are
                                     // listed. The tests run one after another, so the total wait
                                     // grows with the number of entries.
@@ -204,9 +204,9 @@ namespace SelroRo.Pages
                                         // Entries are rebuilt from the trimmed fields and
                                         // deduplicated, so the same server returned twice appears
                                         // once.
-                                        string ngpp = pSvr + TAB + pIP + TAB + pPort;
-                                        if (!list.Contains(ngpp)) {
-                                            list.Add(ngpp);
+                                        string eintrag = pSvr + TAB + pIP + TAB + pPort;
+                                        if (!list.Contains(eintrag)) {
+                                            list.Add(eintrag);
                                         }
                                     }
                                 }
@@ -252,11 +252,11 @@ namespace SelroRo.Pages
             {
                 // The picker text uses the same tab-separated layout built during the search. The
                 // address and port are taken from its second and third fields.
-                string[] ip = PKServer.Items[PKServer.SelectedIndex].Split('\t');
-                if (ip.Length == 3)
+                string[] felder = PKServer.Items[PKServer.SelectedIndex].Split('\t');
+                if (felder.Length == 3)
                 {
-                    TBServer.Text = ip[1];
-                    TBServerPort.Text = ip[2];
+                    TBServer.Text = felder[1];
+                    TBServerPort.Text = felder[2];
                 }
             }
             catch { }
@@ -274,9 +274,9 @@ namespace SelroRo.Pages
         private async void speichern()
         {
             // A true result means the save succeeded, and it selects the message shown.
-            bool feh = await Konf.saveKonfig();
+            bool gespeichert = await Konf.saveKonfig();
             LBGesp.IsVisible = true;
-            if (feh)
+            if (gespeichert)
                 LBGesp.Text = "Gespeichert!";
             else
                 LBGesp.Text = "Fehler beim Speichern!";
