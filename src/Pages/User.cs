@@ -97,11 +97,10 @@ namespace SelroRo.Pages
             Konf.Password = TBPassw.Text;
             Konf.UserName = TBBenut.Text;
 
-            liznr = 0;
+            Konf.lScreen = 0;
             // The switch state is saved as 1 or 0 to match how it is read back when the page
             // loads.
-            if (CBScreen.IsToggled) { liznr = 1; }
-            Konf.lScreen = liznr;
+            if (CBScreen.IsToggled) { Konf.lScreen = 1; }
 
             speichern();
         }
