@@ -90,7 +90,6 @@ namespace SelroRo
                 string s = await file.ReadAllTextAsync();
                 s += DateTime.Now.ToString("HH:mm") + ": " + txt + "\n";
                 await file.WriteAllTextAsync(s);
-                file = null;
             }
             catch
             {
@@ -171,14 +170,14 @@ namespace SelroRo
                 string s = "";
                 if (Konf.Liznr > 0)
                 {
-                    s = Konf.Liznr.ToString(); ;
+                    s = Konf.Liznr.ToString();
                 }
                 a.Add(s);
 
                 s = "";
                 if (Konf.lScreen > 0)
                 {
-                    s = Konf.lScreen.ToString(); ;
+                    s = Konf.lScreen.ToString();
                 };
                 a.Add(s);
 
