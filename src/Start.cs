@@ -184,7 +184,7 @@ namespace SelroRo {
 			bool reqPerm = false;
 			try {
 				bool first = true;
-				bool Perm = false;
+				bool rechtFehlt = false;
 				if (anford) {
 					var status = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.Camera>();
 					if (status != Xamarin.Essentials.PermissionStatus.Granted) {
@@ -241,27 +241,27 @@ namespace SelroRo {
 
 				var result = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.Camera>();
 				if (result != Xamarin.Essentials.PermissionStatus.Granted)
-					Perm = true;
+					rechtFehlt = true;
 
 				result = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.Photos>();
 				if (result != Xamarin.Essentials.PermissionStatus.Granted)
-					Perm = true;
+					rechtFehlt = true;
 
 				// From Android 13 the storage rights are left out of the final check, so their
 				// status alone never keeps the button orange.
 				if (!isAndroid || AndroidVersion < 13) {
 					result = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.StorageWrite>();
 					if (result != Xamarin.Essentials.PermissionStatus.Granted)
-						Perm = true;
+						rechtFehlt = true;
 
 					result = await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.StorageRead>();
 					if (result != Xamarin.Essentials.PermissionStatus.Granted)
-						Perm = true;
+						rechtFehlt = true;
 				}
 
 				// The button stays visible and turns orange while any checked right is missing;
 				// once all are granted it is hidden for the rest of the page's life.
-				if (Perm)
+				if (rechtFehlt)
 					BTPerm.BackgroundColor = Color.Orange;
 				else
 					BTPerm.IsVisible = false;
